@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -18,30 +21,37 @@ using System.Windows.Media;
 
 namespace TalleVan {
     internal static class LauncherConfig {
-        public const string ApiBaseUrl = "https://www.game-portal.example/";
+        public static readonly string ApiBaseUrl = Setting("ApiBaseUrl", "https://www.game-portal.example/");
         // HTTP Range downloads let the launcher resume interrupted transfers without restarting from zero.
-        public const string PatchBaseUrl = "http://www.game-portal.example:8080/game/";
+        public static readonly string PatchBaseUrl = Setting("PatchBaseUrl", "http://www.game-portal.example:8080/game/");
         // Постоянный путь для обновлений клиента (отдельно от архива revive).
-        public const string UpdateBaseUrl = "http://www.game-portal.example:8080/game_update/";
-        public const string UpdateManifestUrl = "http://www.game-portal.example:8080/launcher-update-manifest.php";
-        public const string ReviveBaseUrl = "http://www.game-portal.example:8080/game-revive/";
+        public static readonly string UpdateBaseUrl = Setting("UpdateBaseUrl", "http://www.game-portal.example:8080/game_update/");
+        public static readonly string UpdateManifestUrl = Setting("UpdateManifestUrl", "http://www.game-portal.example:8080/launcher-update-manifest.php");
+        public static readonly string ReviveBaseUrl = Setting("ReviveBaseUrl", "http://www.game-portal.example:8080/game-revive/");
         public const string CommunityUrl = "https://vk.ru/game_community";
-        public const string LauncherUpdateBaseUrl = "http://www.game-portal.example:8080/launcher/";
+        public static readonly string LauncherUpdateBaseUrl = Setting("LauncherUpdateBaseUrl", "http://www.game-portal.example:8080/launcher/");
         public const string RegisterUrl = "https://www.game-portal.example/register";
         public const string RecoveryUrl = "https://www.game-portal.example/password/forgot";
-        public const string LoginApiUrl = ApiBaseUrl + "launcher-auth.php";
-        public const string LauncherVersionUrl = ApiBaseUrl + "launcher-version.php";
-        public const string NewsApiUrl = ApiBaseUrl + "launcher-news.php";
+        public static readonly string LoginApiUrl = ApiBaseUrl + "launcher-auth.php";
+        public static readonly string LauncherVersionUrl = ApiBaseUrl + "launcher-version.php";
+        public static readonly string NewsApiUrl = ApiBaseUrl + "launcher-news.php";
         public const string GameExecutable = "gameclient.exe";
         public const string LauncherExecutable = "Launcher.exe";
         public const int VoiceControlPort = 30210;
         public const int VoiceAudioPort = 30211;
-        public const string VoiceServerHost = "203.0.113.10";
+        public static readonly string VoiceServerHost = Setting("VoiceServerHost", "203.0.113.10");
 
         public static string GameRoot {
             // Trailing separators are trimmed so callers can add one themselves without doubling
             // it.
             get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); }
+        }
+
+        // A key of the same name in the launcher's appSettings (Launcher.exe.config) overrides a
+        // server address.
+        private static string Setting(string key, string fallback) {
+            string value = ConfigurationManager.AppSettings[key];
+            return string.IsNullOrWhiteSpace(value) ? fallback : value;
         }
 
         public static string GetManifestUrl(string source) {
@@ -149,6 +159,73 @@ namespace TalleVan {
         }
     }
 
+    // The game client's own settings, setup/params.ini: one Key=Value line per member below,
+    // numbers in the invariant culture.
+    internal sealed class ClientSettings {
+        // Latin-1 maps every byte to one char, so the lines the launcher does not know are
+        // written back byte for byte, whatever the game's encoding.
+        private static readonly Encoding FileEncoding = Encoding.GetEncoding(28591);
+
+        public string FilePath { get; private set; }
+        public int Width { get; set; } = 1280;
+        public int Height { get; set; } = 720;
+        public int Frequency { get; set; } = 60;
+        public int BitsPerPel { get; set; } = 32;
+        public int TextureMode { get; set; } = 32;
+        public int Fullscreen { get; set; }
+        public int Light { get; set; } = 1;
+        public int Model { get; set; } = 1;
+        public int Shadow { get; set; } = 1;
+        public int Texture { get; set; } = 1;
+        public int Weather { get; set; } = 1;
+        public int Control { get; set; }
+        public int ViewRange { get; set; } = 100;
+        public int Sound { get; set; } = 1;
+        public int Music { get; set; } = 1;
+        public double SoundVolume { get; set; } = 100;
+        public double MusicVolume { get; set; } = 100;
+
+        /// <summary>Null means the game's own file. A missing file or key keeps the default.</summary>
+        public static ClientSettings Load(string path) {
+            var settings = new ClientSettings { FilePath = path ?? Path.Combine(LauncherConfig.GameRoot, "setup", "params.ini") };
+            if (!File.Exists(settings.FilePath)) return settings;
+            foreach (string line in File.ReadAllLines(settings.FilePath, FileEncoding)) {
+                PropertyInfo property = FindKey(line);
+                double value;
+                if (property != null && double.TryParse(line.Substring(line.IndexOf('=') + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value)) {
+                    property.SetValue(settings, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
+                }
+            }
+            return settings;
+        }
+
+        /// <summary>Known keys are rewritten in place and missing ones appended; every other line stays.</summary>
+        public void Save() {
+            var lines = File.Exists(FilePath) ? File.ReadAllLines(FilePath, FileEncoding).ToList() : new List<string>();
+            var written = new HashSet<PropertyInfo>();
+            for (int i = 0; i < lines.Count; i++) {
+                PropertyInfo property = FindKey(lines[i]);
+                if (property != null && written.Add(property)) lines[i] = Format(property);
+            }
+            lines.AddRange(Keys.Where(x => !written.Contains(x)).Select(Format));
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllLines(FilePath, lines, FileEncoding);
+        }
+
+        private static IEnumerable<PropertyInfo> Keys {
+            get { return typeof(ClientSettings).GetProperties().Where(x => x.CanWrite && x.GetSetMethod() != null); }
+        }
+
+        private static PropertyInfo FindKey(string line) {
+            int separator = line.IndexOf('=');
+            return separator <= 0 ? null : Keys.FirstOrDefault(x => string.Equals(x.Name, line.Substring(0, separator).Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+
+        private string Format(PropertyInfo property) {
+            return property.Name + "=" + Convert.ToString(property.GetValue(this), CultureInfo.InvariantCulture);
+        }
+    }
+
     public sealed class LoginResponse {
         public bool Success { get; set; }
         public string Account { get; set; }
@@ -233,6 +310,37 @@ namespace TalleVan {
         public int ManifestFiles { get; set; }
         public int UpdatedFiles { get; set; }
         public long DownloadedBytes { get; set; }
+    }
+
+    // The launcher's web API. One HttpClient serves every request, downloads included.
+    public sealed class ApiClient {
+        public HttpClient Http { get; } = new HttpClient();
+
+        /// <summary>A reply with Success false throws with the server's text, like PatchManager's own failures.</summary>
+        public async Task<ManifestResponse> GetManifestAsync(string source, CancellationToken cancellationToken) {
+            var manifest = await GetJsonAsync<ManifestResponse>(LauncherConfig.GetManifestUrl(source), cancellationToken).ConfigureAwait(false);
+            if (!manifest.Success) throw new InvalidOperationException(string.IsNullOrWhiteSpace(manifest.Error) ? "Сервер не отдал список файлов " + source + "." : manifest.Error);
+            return manifest;
+        }
+
+        /// <summary>A refused login is a reply with Success false and its Error, not an exception.</summary>
+        public async Task<LoginResponse> LoginAsync(string account, string password, CancellationToken cancellationToken) {
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "account", account }, { "password", password } });
+            using (var response = await Http.PostAsync(LauncherConfig.LoginApiUrl, form, cancellationToken).ConfigureAwait(false)) return await ReadJsonAsync<LoginResponse>(response).ConfigureAwait(false);
+        }
+
+        public Task<NewsResponse> GetNewsAsync(CancellationToken cancellationToken) {
+            return GetJsonAsync<NewsResponse>(LauncherConfig.NewsApiUrl, cancellationToken);
+        }
+
+        internal async Task<T> GetJsonAsync<T>(string url, CancellationToken cancellationToken) {
+            using (var response = await Http.GetAsync(url, cancellationToken).ConfigureAwait(false)) return await ReadJsonAsync<T>(response).ConfigureAwait(false);
+        }
+
+        private static async Task<T> ReadJsonAsync<T>(HttpResponseMessage response) {
+            if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Сервер ответил HTTP " + (int)response.StatusCode + ".");
+            return new JavaScriptSerializer().Deserialize<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+        }
     }
 
     public sealed class PatchManager {
@@ -479,7 +587,7 @@ namespace TalleVan {
             return string.Join("/", path.Replace('\\', '/').Split('/').Select(Uri.EscapeDataString));
         }
 
-        private static async Task<string> ComputeSha256Async(string path, CancellationToken token) {
+        internal static async Task<string> ComputeSha256Async(string path, CancellationToken token) {
             using (SHA256 sha = SHA256.Create())
             using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true)) {
                 byte[] buffer = new byte[128 * 1024];
@@ -514,6 +622,75 @@ namespace TalleVan {
             // Percent is clamped to 0–100. SecondsRemaining is -1 when the speed is 1 B/s or less
             // or the total is unknown.
             if (target != null) target.Report(new PatchProgress { Stage = stage, CurrentFile = file, Percent = Math.Max(0, Math.Min(percent, 100)), ProcessedBytes = processed, TotalBytes = total, SpeedBytesPerSecond = speed, SecondsRemaining = speed > 1 && total > 0 ? Math.Max(0, (int)((total - processed) / speed)) : -1 });
+        }
+    }
+
+    public sealed class LauncherUpdateInfo {
+        public string Version { get; set; }
+        public string Notes { get; set; }
+    }
+
+    public sealed class LauncherUpdateProgress {
+        public int Percent { get; set; }
+        public string Status { get; set; }
+        public long ReceivedBytes { get; set; }
+        public long TotalBytes { get; set; }
+    }
+
+    // The launcher updates itself apart from the game: Launcher.exe is never in a game manifest.
+    public sealed class SelfUpdateManager {
+        private readonly ApiClient _api;
+        public SelfUpdateManager(ApiClient api) {
+            _api = api ?? throw new ArgumentNullException("api");
+        }
+
+        /// <summary>Returns the served version only when it is newer than the running launcher, else null.</summary>
+        public async Task<LauncherUpdateInfo> CheckAsync(CancellationToken cancellationToken) {
+            var info = await _api.GetJsonAsync<LauncherUpdateInfo>(LauncherConfig.LauncherVersionUrl, cancellationToken).ConfigureAwait(false);
+            Version served;
+            if (info == null || !Version.TryParse(info.Version, out served)) throw new InvalidOperationException("Сервер не сообщил версию лаунчера.");
+            return served > typeof(SelfUpdateManager).Assembly.GetName().Version ? info : null;
+        }
+
+        /// <summary>
+        /// The new Launcher.exe is downloaded beside the installed one and checked by size and
+        /// SHA-256 before the swap. The installed file is kept as Launcher.exe.old, since a running
+        /// executable can be renamed but not overwritten.
+        /// </summary>
+        public async Task DownloadAndInstallAsync(LauncherUpdateInfo info, IProgress<LauncherUpdateProgress> progress, CancellationToken cancellationToken) {
+            Report(progress, "Получаем список файлов…", 0, 0, 0);
+            var manifest = await _api.GetJsonAsync<ManifestResponse>(LauncherConfig.UpdateManifestUrl, cancellationToken).ConfigureAwait(false);
+            ManifestFile item = (manifest.Files ?? new List<ManifestFile>()).FirstOrDefault(f => string.Equals(f.Path, LauncherConfig.LauncherExecutable, StringComparison.OrdinalIgnoreCase));
+            if (!manifest.Success || item == null) throw new InvalidOperationException(string.IsNullOrWhiteSpace(manifest.Error) ? "На сервере нет " + LauncherConfig.LauncherExecutable + " версии " + info.Version + "." : manifest.Error);
+            string target = Path.Combine(LauncherConfig.GameRoot, LauncherConfig.LauncherExecutable);
+            string temp = target + ".download";
+            using (var response = await _api.Http.GetAsync(LauncherConfig.LauncherUpdateBaseUrl + LauncherConfig.LauncherExecutable, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false)) {
+                if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Не удалось скачать " + LauncherConfig.LauncherExecutable + ": HTTP " + (int)response.StatusCode);
+                using (Stream input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                using (FileStream output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true)) {
+                    byte[] buffer = new byte[128 * 1024];
+                    long received = 0;
+                    int read;
+                    while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken).ConfigureAwait(false)) > 0) {
+                        await output.WriteAsync(buffer, 0, read, cancellationToken).ConfigureAwait(false);
+                        received += read;
+                        Report(progress, "Загрузка лаунчера…", item.Size == 0 ? 99 : (int)(received * 99 / item.Size), received, item.Size);
+                    }
+                }
+            }
+            if (new FileInfo(temp).Length != item.Size || !string.Equals(await PatchManager.ComputeSha256Async(temp, cancellationToken).ConfigureAwait(false), item.Sha256, StringComparison.OrdinalIgnoreCase)) {
+                File.Delete(temp);
+                throw new InvalidOperationException("Ошибка SHA-256 файла " + LauncherConfig.LauncherExecutable + ". Повторите обновление.");
+            }
+            string old = target + ".old";
+            if (File.Exists(old)) File.Delete(old);
+            if (File.Exists(target)) File.Move(target, old);
+            File.Move(temp, target);
+            Report(progress, "Лаунчер обновлён", 100, item.Size, item.Size);
+        }
+
+        private static void Report(IProgress<LauncherUpdateProgress> target, string status, int percent, long received, long total) {
+            if (target != null) target.Report(new LauncherUpdateProgress { Status = status, Percent = Math.Max(0, Math.Min(percent, 100)), ReceivedBytes = received, TotalBytes = total });
         }
     }
 

@@ -101,7 +101,7 @@ namespace TalleVan
                 string displayName = string.IsNullOrWhiteSpace(_settings.DisplayName) ? _account : _settings.DisplayName;
                 // ConfigureAwait(true) resumes on the UI thread, which the control updates below
                 // require.
-                await _voice.ConnectAsync("203.0.113.10", 30210, 30211, _account, displayName, inputId, outputId).ConfigureAwait(true);
+                await _voice.ConnectAsync(LauncherConfig.VoiceServerHost, LauncherConfig.VoiceControlPort, LauncherConfig.VoiceAudioPort, _account, displayName, inputId, outputId).ConfigureAwait(true);
                 ConnectionText.Text = "VOICE ONLINE";
                 ConnectionDot.Fill = (Brush)FindResource("GreenBrush");
                 StatusText.Text = "Голосовые каналы доступны";

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TalleVan
+{
+    public partial class App : Application
+    {
+    }
+}
