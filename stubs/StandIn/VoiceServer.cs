@@ -76,14 +76,14 @@ namespace TalleVan.StandIn
             {
                 while (true)
                 {
-                    ReadExact(session.Stream, header, 8);
+                    session.Stream.ReadExactly(header, 0, 8);
                     uint magic = ReadUInt32Le(header, 0);
                     ushort type = ReadUInt16Le(header, 4);
                     ushort length = ReadUInt16Le(header, 6);
                     if (magic != Magic)
                         break;
                     byte[] payload = new byte[length];
-                    ReadExact(session.Stream, payload, length);
+                    session.Stream.ReadExactly(payload, 0, length);
                     Handle(session, type, payload);
                 }
             }
@@ -523,18 +523,6 @@ namespace TalleVan.StandIn
             try { _udp.SendTo(packet, endPoint); }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
-        }
-
-        private static void ReadExact(Stream stream, byte[] buffer, int size)
-        {
-            int total = 0;
-            while (total < size)
-            {
-                int read = stream.Read(buffer, total, size - total);
-                if (read <= 0)
-                    throw new EndOfStreamException();
-                total += read;
-            }
         }
 
         private static void WriteUInt16Le(byte[] buffer, int offset, int value)
