@@ -165,6 +165,8 @@ namespace TalleVan {
         // Latin-1 maps every byte to one char, so the lines the launcher does not know are
         // written back byte for byte, whatever the game's encoding.
         private static readonly Encoding FileEncoding = Encoding.GetEncoding(28591);
+        // The keys are the members with a public setter; FilePath's setter is private.
+        private static readonly PropertyInfo[] Keys = typeof(ClientSettings).GetProperties().Where(x => x.GetSetMethod() != null).ToArray();
 
         public string FilePath { get; private set; }
         public int Width { get; set; } = 1280;
@@ -210,10 +212,6 @@ namespace TalleVan {
             lines.AddRange(Keys.Where(x => !written.Contains(x)).Select(Format));
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllLines(FilePath, lines, FileEncoding);
-        }
-
-        private static IEnumerable<PropertyInfo> Keys {
-            get { return typeof(ClientSettings).GetProperties().Where(x => x.CanWrite && x.GetSetMethod() != null); }
         }
 
         private static PropertyInfo FindKey(string line) {
@@ -317,8 +315,12 @@ namespace TalleVan {
         public HttpClient Http { get; } = new HttpClient();
 
         /// <summary>A reply with Success false throws with the server's text, like PatchManager's own failures.</summary>
-        public async Task<ManifestResponse> GetManifestAsync(string source, CancellationToken cancellationToken) {
-            var manifest = await GetJsonAsync<ManifestResponse>(LauncherConfig.GetManifestUrl(source), cancellationToken).ConfigureAwait(false);
+        public Task<ManifestResponse> GetManifestAsync(string source, CancellationToken cancellationToken) {
+            return GetManifestAsync(LauncherConfig.GetManifestUrl(source), source, cancellationToken);
+        }
+
+        internal async Task<ManifestResponse> GetManifestAsync(string url, string source, CancellationToken cancellationToken) {
+            var manifest = await GetJsonAsync<ManifestResponse>(url, cancellationToken).ConfigureAwait(false);
             if (!manifest.Success) throw new InvalidOperationException(string.IsNullOrWhiteSpace(manifest.Error) ? "Сервер не отдал список файлов " + source + "." : manifest.Error);
             return manifest;
         }
@@ -659,9 +661,9 @@ namespace TalleVan {
         /// </summary>
         public async Task DownloadAndInstallAsync(LauncherUpdateInfo info, IProgress<LauncherUpdateProgress> progress, CancellationToken cancellationToken) {
             Report(progress, "Получаем список файлов…", 0, 0, 0);
-            var manifest = await _api.GetJsonAsync<ManifestResponse>(LauncherConfig.UpdateManifestUrl, cancellationToken).ConfigureAwait(false);
+            var manifest = await _api.GetManifestAsync(LauncherConfig.UpdateManifestUrl, "launcher", cancellationToken).ConfigureAwait(false);
             ManifestFile item = (manifest.Files ?? new List<ManifestFile>()).FirstOrDefault(f => string.Equals(f.Path, LauncherConfig.LauncherExecutable, StringComparison.OrdinalIgnoreCase));
-            if (!manifest.Success || item == null) throw new InvalidOperationException(string.IsNullOrWhiteSpace(manifest.Error) ? "На сервере нет " + LauncherConfig.LauncherExecutable + " версии " + info.Version + "." : manifest.Error);
+            if (item == null) throw new InvalidOperationException("На сервере нет " + LauncherConfig.LauncherExecutable + " версии " + info.Version + ".");
             string target = Path.Combine(LauncherConfig.GameRoot, LauncherConfig.LauncherExecutable);
             string temp = target + ".download";
             using (var response = await _api.Http.GetAsync(LauncherConfig.LauncherUpdateBaseUrl + LauncherConfig.LauncherExecutable, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false)) {
