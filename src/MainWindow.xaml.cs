@@ -87,7 +87,8 @@ namespace TalleVan
         }
 
         /// <summary>
-        /// Play runs both sources and starts the game; verify runs them with forceVerify and stops there.
+        /// Play runs "game" only while the client is not installed, then "game-update", and starts the game;
+        /// verify runs both sources with forceVerify and stops there.
         /// </summary>
         private async Task RunPatchAsync(bool startGame)
         {
@@ -104,7 +105,8 @@ namespace TalleVan
                     FileText.Text = p.CurrentFile;
                 });
 
-                await _patcher.ApplyAsync("game", progress, CancellationToken.None, !startGame);
+                if (!startGame || !File.Exists(Path.Combine(LauncherConfig.GameRoot, LauncherConfig.GameExecutable)))
+                    await _patcher.ApplyAsync("game", progress, CancellationToken.None, !startGame);
                 await _patcher.ApplyAsync("game-update", progress, CancellationToken.None, !startGame);
                 if (!startGame)
                 {
