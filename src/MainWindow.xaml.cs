@@ -49,10 +49,18 @@ namespace TalleVan
 
         private async void Login_Click(object sender, RoutedEventArgs e)
         {
+            await LoginAsync();
+        }
+
+        /// <summary>
+        /// Logs in with the account and password in the fields; false, with the reason shown, when it fails.
+        /// </summary>
+        private async Task<bool> LoginAsync()
+        {
             if (string.IsNullOrWhiteSpace(AccountText.Text) || string.IsNullOrEmpty(PasswordText.Password))
             {
                 StatusText.Text = "Введите аккаунт и пароль.";
-                return;
+                return false;
             }
 
             StatusText.Text = "Входим…";
@@ -62,17 +70,19 @@ namespace TalleVan
                 if (!response.Success)
                 {
                     StatusText.Text = "Вход не выполнен: " + response.Error;
-                    return;
+                    return false;
                 }
 
                 _login = response;
                 LoginText.Text = "Вы вошли как " + response.Account;
                 StatusText.Text = string.Empty;
                 UpdateButtons();
+                return true;
             }
             catch (Exception ex)
             {
                 StatusText.Text = "Ошибка входа: " + ex.Message;
+                return false;
             }
         }
 
@@ -87,8 +97,9 @@ namespace TalleVan
         }
 
         /// <summary>
-        /// Play runs "game" only while the client is not installed, then "game-update", and starts the game;
-        /// verify runs both sources with forceVerify and stops there.
+        /// Play runs "game" only while the client is not installed, then "game-update", and starts the game
+        /// with an unused ticket, logging in again when it was used or has expired; verify runs both sources
+        /// with forceVerify and stops there.
         /// </summary>
         private async Task RunPatchAsync(bool startGame)
         {
@@ -114,6 +125,9 @@ namespace TalleVan
                     return;
                 }
 
+                if ((_login.LaunchTicket == null || DateTimeOffset.UtcNow.ToUnixTimeSeconds() >= _login.TicketExpiresAt) && !await LoginAsync())
+                    return;
+
                 if (_voiceWindow != null)
                     _voiceWindow.DisconnectForGame();
 
@@ -124,6 +138,7 @@ namespace TalleVan
                     Arguments = "-ticket " + _login.LaunchTicket,
                     UseShellExecute = false
                 });
+                _login.LaunchTicket = null;
                 StatusText.Text = "Игра запущена.";
             }
             catch (Exception ex)
