@@ -58,7 +58,9 @@ namespace Launcher.Tests
             LauncherVoiceClient owner = await Connect("owner");
             LauncherVoiceClient guest = await Connect("guest");
             var invites = new List<VoiceInviteInfo>();
+            var statuses = new List<string>();
             guest.InviteReceived += x => { lock (invites) invites.Add(x); };
+            guest.StatusChanged += x => { lock (statuses) statuses.Add(x); };
             owner.CreateChannel("Приват " + _run, true, null);
             WaitFor(() => owner.CurrentChannelId != 0);
 
@@ -66,7 +68,11 @@ namespace Launcher.Tests
             WaitFor(() => { lock (invites) return invites.Count == 1; });
             Assert.Equal(owner.CurrentChannelId, invites[0].ChannelId);
             Assert.Equal("owner" + _run, invites[0].OwnerNickname);
+            // A declined invite is used up, so accepting it afterwards is refused; the refusal also
+            // shows the decline was handled before the owner invites again.
             guest.RespondInvite(invites[0].ChannelId, false);
+            guest.RespondInvite(invites[0].ChannelId, true);
+            WaitFor(() => { lock (statuses) return statuses.Any(x => x.IndexOf("приглашение", StringComparison.OrdinalIgnoreCase) >= 0); });
             owner.Invite("guest" + _run);
             WaitFor(() => { lock (invites) return invites.Count == 2; });
             Assert.Equal(0u, guest.CurrentChannelId);
