@@ -116,7 +116,8 @@ namespace TalleVan
                     FileText.Text = p.CurrentFile;
                 });
 
-                if (!startGame || !File.Exists(Path.Combine(LauncherConfig.GameRoot, LauncherConfig.GameExecutable)))
+                string game = Path.Combine(LauncherConfig.GameRoot, LauncherConfig.GameExecutable);
+                if (!startGame || !File.Exists(game))
                     await _patcher.ApplyAsync("game", progress, CancellationToken.None, !startGame);
                 await _patcher.ApplyAsync("game-update", progress, CancellationToken.None, !startGame);
                 if (!startGame)
@@ -133,7 +134,7 @@ namespace TalleVan
 
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = Path.Combine(LauncherConfig.GameRoot, LauncherConfig.GameExecutable),
+                    FileName = game,
                     WorkingDirectory = LauncherConfig.GameRoot,
                     Arguments = "-ticket " + _login.LaunchTicket,
                     UseShellExecute = false
