@@ -733,11 +733,12 @@ namespace TalleVan
 
         private void StartUdp(string host, int audioPort)
         {
+            UdpClient udp = null;
             try
             {
                 // The socket is IPv4 only. Connect fixes the remote endpoint, so Send needs no
                 // address and Receive accepts only datagrams from that endpoint.
-                UdpClient udp = new UdpClient(AddressFamily.InterNetwork);
+                udp = new UdpClient(AddressFamily.InterNetwork);
                 udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
                 // The 250 ms timeouts let the UDP receive loop wake up often enough to notice a
                 // disconnect.
@@ -756,6 +757,7 @@ namespace TalleVan
             }
             catch
             {
+                try { if (udp != null) udp.Close(); } catch { }
                 lock (_udpLock)
                 {
                     try { if (_udp != null) _udp.Close(); } catch { }
