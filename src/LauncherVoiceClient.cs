@@ -622,7 +622,7 @@ namespace TalleVan
                     WriteUInt16Le(_udpAudioPacket, 6, AudioPayloadSize);
                     WriteUInt32Le(_udpAudioPacket, 8, _sessionId);
                     WriteUInt32Le(_udpAudioPacket, 12, sequence);
-                    Buffer.BlockCopy(audioPayload, 0, _udpAudioPacket, 16, AudioPayloadSize);
+                    Buffer.BlockCopy(audioPayload, 0, _udpAudioPacket, UdpHeaderSize, AudioPayloadSize);
                     _udp.Send(_udpAudioPacket, _udpAudioPacket.Length);
                     return true;
                 }
@@ -798,7 +798,7 @@ namespace TalleVan
         {
             if (payload == null)
                 payload = new byte[0];
-            byte[] packet = new byte[16 + payload.Length];
+            byte[] packet = new byte[UdpHeaderSize + payload.Length];
             // The header fields are written with BitConverter in host byte order. The receive path
             // reads them as little-endian.
             Buffer.BlockCopy(BitConverter.GetBytes(Magic), 0, packet, 0, 4);
@@ -808,7 +808,7 @@ namespace TalleVan
             Buffer.BlockCopy(BitConverter.GetBytes(_sessionId), 0, packet, 8, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(sequence), 0, packet, 12, 4);
             if (payload.Length != 0)
-                Buffer.BlockCopy(payload, 0, packet, 16, payload.Length);
+                Buffer.BlockCopy(payload, 0, packet, UdpHeaderSize, payload.Length);
             return packet;
         }
 
@@ -829,7 +829,7 @@ namespace TalleVan
                 try
                 {
                     int received = udp.Client.Receive(_udpReceiveBuffer);
-                    if (received < 16)
+                    if (received < UdpHeaderSize)
                         continue;
 
                     uint magic = ReadUInt32Le(_udpReceiveBuffer, 0);
@@ -858,7 +858,7 @@ namespace TalleVan
                         continue;
                     // Audio is accepted only when the packet holds a full 16-byte header plus the
                     // whole 218-byte payload.
-                    if (payloadLength != AudioPayloadSize || received < 16 + AudioPayloadSize)
+                    if (payloadLength != AudioPayloadSize || received < UdpHeaderSize + AudioPayloadSize)
                         continue;
 
                     // Incoming audio also proves that the UDP path works, so it marks UDP as ready
@@ -868,7 +868,7 @@ namespace TalleVan
                         _udpReady = true;
                         RaiseStateChanged();
                     }
-                    ParseAudioPayload(mode, _udpReceiveBuffer, 16, AudioPayloadSize);
+                    ParseAudioPayload(mode, _udpReceiveBuffer, UdpHeaderSize, AudioPayloadSize);
                 }
                 catch (SocketException ex)
                 {
@@ -1009,7 +1009,7 @@ namespace TalleVan
             int offset = 2;
             for (int i = 0; i < count; i++)
             {
-                if (offset + 4 + 4 + MaxChannelName + 32 + 3 > payload.Length)
+                if (offset + 4 + 4 + MaxChannelName + MaxNickname + 3 > payload.Length)
                     break;
                 VoiceChannelInfo info = new VoiceChannelInfo();
                 info.ChannelId = BitConverter.ToUInt32(payload, offset); offset += 4;
@@ -1051,7 +1051,7 @@ namespace TalleVan
             // slots with a non-zero id become members.
             for (int i = 0; i < MaxChannelMembers; i++)
             {
-                if (offset + 4 + 32 + 1 > payload.Length)
+                if (offset + 4 + MaxNickname + 1 > payload.Length)
                     break;
                 uint memberId = BitConverter.ToUInt32(payload, offset); offset += 4;
                 string nick = ReadFixedUtf8(payload, offset, MaxNickname); offset += MaxNickname;
@@ -1590,7 +1590,7 @@ namespace TalleVan
         /// overflow before clipping.
         /// </summary>
         private readonly int[] _mixBuffer = new int[SamplesPerFrame];
-        private readonly byte[] _udpAudioPacket = new byte[16 + AudioPayloadSize];
+        private readonly byte[] _udpAudioPacket = new byte[UdpHeaderSize + AudioPayloadSize];
         /// <summary>
         /// Received datagrams of 16 + 218 = 234 bytes fit easily in this buffer. Larger datagrams
         /// are truncated by the socket.
