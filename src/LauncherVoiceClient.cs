@@ -846,9 +846,9 @@ namespace TalleVan
                     {
                         if (sessionId == _sessionId)
                         {
-                            bool wasReady = !_udpReady;
+                            bool wasNotReady = !_udpReady;
                             _udpReady = true;
-                            if (wasReady)
+                            if (wasNotReady)
                                 RaiseStateChanged();
                         }
                         continue;
@@ -925,7 +925,7 @@ namespace TalleVan
                     }
                     else
                     {
-                        byte[] payload = length > 0 ? new byte[length] : new byte[0];
+                        byte[] payload = new byte[length];
                         if (length > 0)
                             ReadExactInto(stream, payload, 0, length);
                         ProcessPacket(new ControlPacket { Type = type, Payload = payload });
@@ -1108,8 +1108,7 @@ namespace TalleVan
             // Формат резервного TCP-пакета: первый байт — режим, затем фиксированный аудиопакет.
             if (payload == null || payload.Length < 1 + AudioPayloadSize)
                 return;
-            byte mode = payload[0];
-            ParseAudioPayload(mode, payload, 1, AudioPayloadSize);
+            ParseAudioPayload(payload[0], payload, 1, AudioPayloadSize);
         }
 
         private void ParseAudioPayload(byte mode, byte[] payload, int offset, int length)
