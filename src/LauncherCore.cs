@@ -399,7 +399,7 @@ namespace TalleVan {
 
             // For the "game" source, the manifest must list gameclient.exe at its top level, or
             // the publish is treated as incomplete.
-            if (string.Equals(source, "game", StringComparison.OrdinalIgnoreCase) && !files.Any(f => string.Equals(f.Path.Replace('\\', '/'), "gameclient.exe", StringComparison.OrdinalIgnoreCase))) {
+            if (string.Equals(source, "game", StringComparison.OrdinalIgnoreCase) && !files.Any(f => string.Equals(f.Path.Replace('\\', '/'), LauncherConfig.GameExecutable, StringComparison.OrdinalIgnoreCase))) {
                 throw new InvalidOperationException("На сервере не найден gameclient.exe. Сначала опубликуйте полный клиент в папке game.");
             }
 
@@ -563,10 +563,9 @@ namespace TalleVan {
             // Rooted paths and any colon (drive letters, alternate streams) are refused before the
             // path is combined.
             if (Path.IsPathRooted(replaced) || replaced.Contains(":")) throw new InvalidOperationException("Недопустимый путь: " + relativePath);
-            string root = LauncherConfig.GameRoot;
             // The root gets a trailing separator so the prefix test cannot accept a sibling folder
             // such as "Game2" for root "Game".
-            string baseRoot = Path.GetFullPath(root + Path.DirectorySeparatorChar);
+            string baseRoot = Path.GetFullPath(LauncherConfig.GameRoot + Path.DirectorySeparatorChar);
             string combined = Path.GetFullPath(Path.Combine(baseRoot, replaced));
             if (!combined.StartsWith(baseRoot, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Попытка выхода из каталога игры: " + relativePath);
             return combined;
